@@ -83,7 +83,7 @@ namespace UDMHost {
 
         static bool PingBridge() {
             try {
-                var req = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + BRIDGE_PORT + "/ping");
+                var req = WebRequest.Create("http://127.0.0.1:" + BRIDGE_PORT + "/ping");
                 req.Timeout = 800;
                 req.Method = "GET";
                 using (var resp = (HttpWebResponse)req.GetResponse()) {
